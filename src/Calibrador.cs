@@ -16,6 +16,9 @@ namespace AssistenteCalibracao
         public double Resultado;
     }
 
+    /// <summary>De onde veio o ganho usado na sugestão.</summary>
+    public enum OrigemGanho { Padrao, Modelo, Unidade }
+
     public class Sugestao
     {
         public bool Ok;
