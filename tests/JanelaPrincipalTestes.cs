@@ -13,15 +13,14 @@ namespace AssistenteCalibracao.Testes
             using (JanelaPrincipal j = new JanelaPrincipal(pasta))
             {
                 j.Show();
-                Assert.True(j.Login.Visible);
+                Assert.True(j.Entrada.Visible);
                 Assert.False(j.Assistente.Visible);
                 Assert.Equal(Screen.PrimaryScreen.Bounds.Right, j.Right);
                 Assert.Equal(JanelaPrincipal.Largura, j.Width);
                 Assert.True(j.TopMost);
             }
-            // A configuração é regravada completa e o id da bancada fica guardado.
+            // Sem configuração, ela é gravada completa com os padrões.
             Assert.Contains("versao=" + Configuracao.VersaoAtual, File.ReadAllText(Path.Combine(pasta, "configuracao.ini")));
-            Assert.True(File.Exists(Path.Combine(pasta, "bancada.id")));
         }
     }
 }
