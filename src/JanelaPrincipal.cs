@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace AssistenteCalibracao
@@ -25,9 +28,25 @@ namespace AssistenteCalibracao
         public PainelLogin Entrada { get; private set; }
         public readonly Panel Assistente = new Panel();
         public readonly Label Status = new Label();
+        public readonly Label LblPeca = new Label();
+        public readonly Label LblEtapa = new Label();
+        public readonly Label LblSugestao = new Label();
         readonly Timer sinal = new Timer();
+        readonly Timer captura = new Timer();
         string token, usuario = "";
         DateTime ultimoSinal;
+
+        // A leitura da tela: a última captura, a peça aberta e a etapa que está correndo.
+        Imagem anterior;
+        string pecaLida;
+        public ArquivoPeca Arquivo { get; private set; }
+        public Grupo GrupoAtual { get; private set; }
+        int etapa = -1;
+        readonly List<KeyValuePair<DateTime, double>> amostras = new List<KeyValuePair<DateTime, double>>();
+        DateTime? inicioNoAlvo;
+        bool decidido;
+        /// <summary>A última sugestão.</summary>
+        public Sugestao Sugestao { get; private set; }
 
         public JanelaPrincipal() : this(Application.StartupPath) { }
 
@@ -56,15 +75,29 @@ namespace AssistenteCalibracao
             Assistente.Visible = false;
             Label titulo = new Label { Text = "Assistente de calibração", ForeColor = Visual.Dourado, Font = new Font("Segoe UI", 11F, FontStyle.Bold), TextAlign = ContentAlignment.MiddleCenter };
             titulo.SetBounds(0, 6, Largura, 24);
-            Status.SetBounds(8, 34, Largura - 16, 110);
+            LblPeca.SetBounds(8, 34, Largura - 16, 36);
+            LblPeca.ForeColor = Visual.Dourado;
+            LblPeca.Font = new Font("Segoe UI", 9F, FontStyle.Bold);
+            LblEtapa.SetBounds(8, 72, Largura - 16, 36);
+            LblEtapa.ForeColor = Visual.Apagado;
+            LblEtapa.Font = new Font("Segoe UI", 8.5F);
+            Status.SetBounds(8, 110, Largura - 16, 50);
             Status.ForeColor = Visual.Texto;
             Status.Font = new Font("Segoe UI", 9F);
+            LblSugestao.SetBounds(8, 162, Largura - 16, 90);
+            LblSugestao.ForeColor = Visual.DouradoClaro;
+            LblSugestao.Font = new Font("Segoe UI", 9.5F, FontStyle.Bold);
             Assistente.Controls.Add(titulo);
+            Assistente.Controls.Add(LblPeca);
+            Assistente.Controls.Add(LblEtapa);
             Assistente.Controls.Add(Status);
+            Assistente.Controls.Add(LblSugestao);
             Controls.Add(Assistente);
 
             sinal.Interval = 60000;
             sinal.Tick += delegate { Sinal(); };
+            captura.Interval = 1000;
+            captura.Tick += delegate { Capturar(); };
             MostrarLogin("");
         }
 
@@ -136,12 +169,14 @@ namespace AssistenteCalibracao
             Status.Text = token != null ? "Conectado como " + usuario + "." : "Liberado sem internet.";
             Assistente.Visible = true;
             sinal.Start();
+            captura.Start();
         }
 
         void Encerrar(string motivo)
         {
             token = null;
             sinal.Stop();
+            captura.Stop();
             MostrarLogin(motivo);
         }
 
@@ -161,6 +196,126 @@ namespace AssistenteCalibracao
                     if (r.Ok) ultimoSinal = DateTime.Now;
                     else if (!r.SemInternet) Encerrar(r.Mensagem);
                 });
+        }
+   
+        /// <summary>Os pixels do bitmap, linha a linha, em ARGB.</summary>
+        public static Imagem ParaImagem(Bitmap b)
+        {
+            BitmapData d = b.LockBits(new Rectangle(0, 0, b.Width, b.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            int[] px = new int[b.Width * b.Height];
+            for (int y = 0; y < b.Height; y++)
+                Marshal.Copy(d.Scan0 + y * d.Stride, px, y * b.Width, b.Width);
+            b.UnlockBits(d);
+            return new Imagem(b.Width, b.Height, px);
+        }
+
+        void Capturar()
+        {
+            Rectangle tela = Screen.PrimaryScreen.Bounds;
+            Imagem im;
+            try
+            {
+                using (Bitmap b = new Bitmap(tela.Width, tela.Height, PixelFormat.Format32bppArgb))
+                {
+                    using (Graphics g = Graphics.FromImage(b)) g.CopyFromScreen(tela.Location, Point.Empty, tela.Size);
+                    im = ParaImagem(b);
+                }
+            }
+            catch (Exception ex) { Status.Text = "Não consegui capturar a tela: " + ex.Message; return; }
+            Ler(im, DateTime.Now);
+        }
+
+        bool MudouAreaCaptura(Imagem im)
+        {
+            Retangulo a = LeitorTela.AreaCaptura;
+            if (anterior == null || anterior.W != im.W || anterior.H != im.H || im.W < a.X1 || im.H < a.Y1) return true;
+            for (int y = a.Y0; y < a.Y1; y++)
+                for (int x = a.X0; x < a.X1; x++)
+                    if (im.Get(x, y) != anterior.Get(x, y)) return true;
+            return false;
+        }
+
+        /// <summary>O passo da leitura: uma captura da tela da bancada, no instante dado.</summary>
+        public void Ler(Imagem im, DateTime agora)
+        {
+            bool mudou = MudouAreaCaptura(im);
+            anterior = im;
+            if (!mudou) return;
+            LeituraTela l = LeitorTela.Ler(im);
+            if (!l.TelaDeTeste) { Status.Text = l.Erro; return; }
+            if (l.Peca != pecaLida)
+            {
+                pecaLida = l.Peca;
+                AbrirPeca(l.Peca);
+                etapa = -2;
+            }
+            if (Arquivo == null) return;
+            if (l.EtapaAtiva != etapa)
+            {
+                etapa = l.EtapaAtiva;
+                amostras.Clear();
+                inicioNoAlvo = null;
+                decidido = false;
+            }
+            if (etapa < 0) { LblEtapa.Text = "Nenhuma etapa em teste."; return; }
+            CultureInfo ci = CultureInfo.InvariantCulture;
+            LblEtapa.Text = Calibrador.NomesEtapa[etapa] + " " + l.Min[etapa].ToString("0.0", ci) + "-" + l.Max[etapa].ToString("0.0", ci)
+                + " · débito " + l.DebitoAoVivo.ToString("0.0", ci) + " · óleo " + l.TemperaturaOleo.ToString("0.0", ci) + " °C";
+            if (decidido || double.IsNaN(l.DebitoAoVivo)) return;
+            if (double.IsNaN(l.TemperaturaOleo) || l.TemperaturaOleo < Cfg.TemperaturaMinimaOleo)
+            {
+                Status.Text = "Esperando o óleo chegar a " + Cfg.TemperaturaMinimaOleo.ToString("0.#", ci) + " °C.";
+                return;
+            }
+            amostras.Add(new KeyValuePair<DateTime, double>(agora, l.DebitoAoVivo));
+
+            // A faixa do alvo, como o Calibrador a calcula.
+            double nominal = (l.Min[etapa] + l.Max[etapa]) / 2.0;
+            bool noAlvo = l.DebitoAoVivo >= nominal + Cfg.AlvoMin(etapa) && l.DebitoAoVivo <= nominal + Cfg.AlvoAcimaMax;
+            if (!noAlvo) inicioNoAlvo = null;
+            else if (inicioNoAlvo == null) inicioNoAlvo = agora;
+            double medindo = (agora - amostras[0].Key).TotalSeconds;
+            if (medindo >= Cfg.SegundosDecisao(etapa) || (inicioNoAlvo != null && (agora - inicioNoAlvo.Value).TotalSeconds >= Cfg.SegundosNoAlvo))
+                Decidir(l, agora);
+            else
+                Status.Text = "Medindo " + Calibrador.NomesEtapa[etapa] + ": " + (int)medindo + " de " + Cfg.SegundosDecisao(etapa) + " s.";
+        }
+
+        /// <summary>Uma vez por etapa: a média dos últimos 5 s vira a leitura, e o Calibrador sugere.</summary>
+        void Decidir(LeituraTela l, DateTime agora)
+        {
+            decidido = true;
+            double soma = 0, min = double.MaxValue, max = double.MinValue;
+            int n = 0;
+            foreach (KeyValuePair<DateTime, double> a in amostras)
+            {
+                if (a.Key < agora.AddSeconds(-5)) continue;
+                soma += a.Value; n++;
+                min = Math.Min(min, a.Value); max = Math.Max(max, a.Value);
+            }
+            double resultado = soma / n;
+            Medicao m = new Medicao { Quando = agora, Peca = PecaAtual, Etapa = etapa, Angulo = Arquivo.Angulo[etapa], Resultado = resultado };
+            List<Medicao> recentes = Hist.Recentes(PecaAtual, etapa);
+            recentes.Add(m);
+            Sugestao s = Calibrador.Calcular(Cfg, etapa, resultado, l.Min[etapa], l.Max[etapa], Arquivo.Angulo[etapa],
+                recentes, Hist.GanhoDoModelo(PecaAtual, etapa, agora), max - min > Cfg.OscilacaoForte);
+            Hist.Adicionar(m, s.Nominal, s.Texto);
+            Sugestao = s;
+            Status.Text = Calibrador.NomesEtapa[etapa] + " medida.";
+            LblSugestao.Text = Calibrador.NomesEtapa[etapa] + ": " + resultado.ToString("0.0", CultureInfo.InvariantCulture) + " mm3. " + s.Texto;
+        }
+
+        /// <summary>A peça que a bancada mostra: o arquivo dela e o grupo.</summary>
+        void AbrirPeca(string nome)
+        {
+            PecaAtual = ArquivoPeca.CorrigirNumero(Cfg.PastaEus, nome);
+            Sugestao = null;
+            LblSugestao.Text = "";
+            string erro;
+            Arquivo = ArquivoPeca.Abrir(ArquivoPeca.CaminhoDaPeca(Cfg.PastaEus, PecaAtual), out erro);
+            GrupoAtual = Grupo.DaPeca(Grupos, PecaAtual);
+            LblPeca.Text = "Peça " + PecaAtual + "\n" + (GrupoAtual != null ? "Grupo " + GrupoAtual.Nome : "Sem grupo");
+            Status.Text = Arquivo == null ? erro : "";
         }
     }
 }

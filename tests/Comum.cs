@@ -16,5 +16,18 @@ namespace AssistenteCalibracao.Testes
             Directory.CreateDirectory(p);
             return p;
         }
+
+        /// <summary>Uma pasta de programa com configuração (pasta_eus numa subpasta "eus" com as
+        /// peças de amostra de stubs/), os grupos de amostra e as linhas extras dadas.</summary>
+        public static string Programa(params string[] extras)
+        {
+            string p = Pasta(), eus = Path.Combine(p, "eus"), amostras = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "amostras");
+            Directory.CreateDirectory(eus);
+            foreach (string f in Directory.GetFiles(amostras, "*.eus")) File.Copy(f, Path.Combine(eus, Path.GetFileName(f)));
+            File.Copy(Path.Combine(amostras, "grupos.txt"), Path.Combine(p, "grupos.txt"));
+            Configuracao c = new Configuracao { PastaEus = eus };
+            File.WriteAllText(Path.Combine(p, "configuracao.ini"), c.Texto() + string.Join("\r\n", extras) + "\r\n");
+            return p;
+        }
     }
 }

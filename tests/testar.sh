@@ -11,7 +11,7 @@ dotnet build stubs/Site -v q -nologo
 bash stubs/preparar.sh "$raiz/work/certificados"
 rm -rf "$teste" && mkdir -p "$teste/publicado"
 pkill -f "stubs/Site/bin/.*/Site.exe" || true
-mono stubs/Site/bin/Debug/net48/Site.exe --certificado work/certificados/site.pfx --dados "$teste/dados.txt" \
+mono stubs/Site/bin/Debug/net48/Site.exe --certificado work/certificados/site.pfx --dados "$teste/dados.txt" --padrao stubs/padrao.txt \
   --atualizacao "$teste/publicado" --versao 9.9.9 > "$teste/site.log" 2>&1 &
 site=$!
 trap 'kill $site 2>/dev/null || true' EXIT
