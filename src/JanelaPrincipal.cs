@@ -19,6 +19,7 @@ namespace AssistenteCalibracao
         public const int Largura = 250;
 
         readonly string pasta;
+        readonly string copias;
         readonly string idBancada;
         /// <summary>Número da peça aberta; vazio sem peça.</summary>
         public string PecaAtual = "";
@@ -31,6 +32,10 @@ namespace AssistenteCalibracao
         public readonly Label LblPeca = new Label();
         public readonly Label LblEtapa = new Label();
         public readonly Label LblSugestao = new Label();
+        public readonly Label LblArquivo = new Label();
+        public readonly BotaoModerno Gravar = new BotaoModerno();
+        public readonly BotaoModerno NovaUnidade = new BotaoModerno();
+        public readonly BotaoModerno CopiarGrupo = new BotaoModerno();
         readonly Timer sinal = new Timer();
         readonly Timer captura = new Timer();
         string token, usuario = "";
@@ -45,14 +50,16 @@ namespace AssistenteCalibracao
         readonly List<KeyValuePair<DateTime, double>> amostras = new List<KeyValuePair<DateTime, double>>();
         DateTime? inicioNoAlvo;
         bool decidido;
-        /// <summary>A última sugestão.</summary>
+        /// <summary>A última sugestão, e a etapa a que ela se refere.</summary>
         public Sugestao Sugestao { get; private set; }
+        int etapaSugestao;
 
         public JanelaPrincipal() : this(Application.StartupPath) { }
 
         public JanelaPrincipal(string pasta)
         {
             this.pasta = pasta;
+            copias = Path.Combine(pasta, "copias");
             Text = "Assistente de Calibração";
             FormBorderStyle = FormBorderStyle.None;
             TopMost = true;
@@ -92,6 +99,23 @@ namespace AssistenteCalibracao
             Assistente.Controls.Add(LblEtapa);
             Assistente.Controls.Add(Status);
             Assistente.Controls.Add(LblSugestao);
+            Gravar.Text = "GRAVAR";
+            Gravar.SetBounds(8, 256, Largura - 16, 34);
+            Gravar.Enabled = false;
+            Gravar.Click += delegate { GravarSugestao(); };
+            LblArquivo.SetBounds(8, 296, Largura - 16, 120);
+            LblArquivo.ForeColor = Visual.Apagado;
+            LblArquivo.Font = new Font("Segoe UI", 8.5F);
+            NovaUnidade.Text = "NOVA UNIDADE";
+            NovaUnidade.SetBounds(8, 420, Largura - 16, 30);
+            NovaUnidade.Click += delegate { MarcarNovaUnidade(); };
+            CopiarGrupo.Text = "COPIAR PARA O GRUPO";
+            CopiarGrupo.SetBounds(8, 456, Largura - 16, 30);
+            CopiarGrupo.Click += delegate { CopiarParaOGrupo(); };
+            Assistente.Controls.Add(Gravar);
+            Assistente.Controls.Add(LblArquivo);
+            Assistente.Controls.Add(NovaUnidade);
+            Assistente.Controls.Add(CopiarGrupo);
             Controls.Add(Assistente);
 
             sinal.Interval = 60000;
@@ -301,6 +325,8 @@ namespace AssistenteCalibracao
                 recentes, Hist.GanhoDoModelo(PecaAtual, etapa, agora), max - min > Cfg.OscilacaoForte);
             Hist.Adicionar(m, s.Nominal, s.Texto);
             Sugestao = s;
+            etapaSugestao = etapa;
+            Gravar.Enabled = s.AnguloNovo != s.AnguloAtual && !s.NaoResponde;
             Status.Text = Calibrador.NomesEtapa[etapa] + " medida.";
             LblSugestao.Text = Calibrador.NomesEtapa[etapa] + ": " + resultado.ToString("0.0", CultureInfo.InvariantCulture) + " mm3. " + s.Texto;
         }
@@ -310,12 +336,98 @@ namespace AssistenteCalibracao
         {
             PecaAtual = ArquivoPeca.CorrigirNumero(Cfg.PastaEus, nome);
             Sugestao = null;
+            Gravar.Enabled = false;
             LblSugestao.Text = "";
-            string erro;
-            Arquivo = ArquivoPeca.Abrir(ArquivoPeca.CaminhoDaPeca(Cfg.PastaEus, PecaAtual), out erro);
+            LblArquivo.Text = "";
+            string erro, caminho = ArquivoPeca.CaminhoDaPeca(Cfg.PastaEus, PecaAtual);
+            Arquivo = ArquivoPeca.Abrir(caminho, out erro);
             GrupoAtual = Grupo.DaPeca(Grupos, PecaAtual);
             LblPeca.Text = "Peça " + PecaAtual + "\n" + (GrupoAtual != null ? "Grupo " + GrupoAtual.Nome : "Sem grupo");
             Status.Text = Arquivo == null ? erro : "";
+            if (Arquivo == null) return;
+
+            // O padrão do grupo e depois a segurança dos BIPs: corrige com corrigir_padrao, senão só mostra.
+            string fora = Arquivo.ForaDoPadrao(GrupoAtual);
+            bool mudou;
+            if (fora != "")
+            {
+                if (!Cfg.CorrigirPadrao) LblArquivo.Text = "Fora do padrão: " + fora + ".";
+                else if (ArquivoPeca.CorrigirPadrao(caminho, GrupoAtual, copias, out mudou, out erro)) LblArquivo.Text = mudou ? "Padrão corrigido: " + fora + "." : "";
+                else LblArquivo.Text = erro;
+                Reabrir();
+            }
+            string inseguro = Arquivo.ForaDaSeguranca();
+            if (inseguro != "")
+            {
+                if (!Cfg.CorrigirPadrao) LblArquivo.Text += " BIP acima do seguro: " + inseguro + ".";
+                else if (ArquivoPeca.CorrigirSeguranca(caminho, copias, out mudou, out erro)) LblArquivo.Text += mudou ? " BIP corrigido: " + inseguro + "." : "";
+                else LblArquivo.Text += " " + erro;
+                Reabrir();
+            }
+        }
+
+        /// <summary>Lê de novo a peça aberta, depois de uma gravação.</summary>
+        void Reabrir()
+        {
+            string erro;
+            ArquivoPeca p = ArquivoPeca.Abrir(Arquivo.Caminho, out erro);
+            if (p != null) Arquivo = p;
+            else LblArquivo.Text = erro;
+        }
+
+        /// <summary>GRAVAR: o ângulo sugerido vai para o .eus (com cópia em "copias").</summary>
+        public void GravarSugestao()
+        {
+            Sugestao s = Sugestao;
+            if (s == null || Arquivo == null) return;
+            int e = etapaSugestao, novo = s.AnguloNovo;
+            bool duasValvulas = Arquivo.CodigoValvula == 2;
+            string aviso = "";
+            if (e == ArquivoPeca.EtapaMLenta && duasValvulas)
+            {
+                bool travado, noLimite;
+                novo = ArquivoPeca.LimitarMLentaDuasValvulas(Arquivo.Angulo[e], Arquivo.Angulo2[e], s.AnguloNovo, out travado, out noLimite);
+                if (novo != s.AnguloNovo)
+                    aviso = " A M-Lenta de duas válvulas segurou a descida em " + novo + " (pedia " + s.AnguloNovo + ")"
+                        + (noLimite ? ", no limite do ângulo 2." : ".");
+            }
+            string erro;
+            if (ArquivoPeca.GravarAngulo(Arquivo.Caminho, e, s.AnguloAtual, novo, copias, duasValvulas, out erro))
+            {
+                LblArquivo.Text = "Gravei " + novo + " na " + Calibrador.NomesEtapa[e] + " (era " + s.AnguloAtual + ")." + aviso;
+                Sugestao = null;
+                Gravar.Enabled = false;
+            }
+            else LblArquivo.Text = erro;
+            Reabrir();
+        }
+
+        /// <summary>NOVA UNIDADE: as próximas sugestões começam sem o ganho da unidade anterior.</summary>
+        public void MarcarNovaUnidade()
+        {
+            Hist.MarcarNovaUnidade(PecaAtual);
+            LblArquivo.Text = "Nova unidade marcada para a peça " + PecaAtual + ".";
+        }
+
+        /// <summary>COPIAR PARA O GRUPO: o ajuste da peça aberta vai para as peças do grupo com o mesmo plano.</summary>
+        public void CopiarParaOGrupo()
+        {
+            if (Arquivo == null) { LblArquivo.Text = "Nenhuma peça aberta."; return; }
+            if (GrupoAtual == null) { LblArquivo.Text = "A peça " + PecaAtual + " não está em nenhum grupo."; return; }
+            int copiadas = 0;
+            List<string> recusas = new List<string>();
+            foreach (KeyValuePair<string, string> par in Grupo.Arquivos(Cfg.PastaEus, GrupoAtual, new List<string>()))
+            {
+                if (string.Equals(Path.GetFullPath(par.Value), Path.GetFullPath(Arquivo.Caminho), StringComparison.OrdinalIgnoreCase)) continue;
+                string erro;
+                ArquivoPeca outra = ArquivoPeca.Abrir(par.Value, out erro);
+                if (outra == null) { recusas.Add(par.Key + ": " + erro); continue; }
+                if (!ArquivoPeca.MesmoPlano(Arquivo, outra)) continue;
+                if (ArquivoPeca.CopiarAjuste(Arquivo, par.Value, copias, out erro)) copiadas++;
+                else recusas.Add(par.Key + ": " + erro);
+            }
+            LblArquivo.Text = "Copiei o ajuste para " + copiadas + " peça(s) do " + GrupoAtual.Nome + "."
+                + (recusas.Count > 0 ? " Não copiei: " + string.Join("; ", recusas.ToArray()) : "");
         }
     }
 }

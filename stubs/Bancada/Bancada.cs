@@ -31,6 +31,19 @@ namespace SubstitutoBancada
         static readonly Color Escuro = Color.FromArgb(16, 16, 16);
         static readonly Color Vermelho = Color.FromArgb(220, 20, 20);
 
+        /// <summary>Nomes e faixas (nominal ± tolerância) das etapas da peça; resultados em branco.</summary>
+        public void Preencher(ArquivoPeca p)
+        {
+            for (int i = 0; i < 4; i++)
+            {
+                bool tem = i < p.NumEtapas;
+                Nome[i] = tem ? p.Nome[i] : "";
+                Min[i] = tem ? p.Nominal[i] - p.Tolerancia[i] : double.NaN;
+                Max[i] = tem ? p.Nominal[i] + p.Tolerancia[i] : double.NaN;
+                Resultado[i] = double.NaN;
+            }
+        }
+
         static string N(double v, string formato)
         {
             return double.IsNaN(v) ? "" : v.ToString(formato, CultureInfo.InvariantCulture);
@@ -136,14 +149,7 @@ namespace SubstitutoBancada
                 alvo = new int[4];
                 for (int i = 0; i < 4; i++) alvo[i] = peca.Angulo[i] + (sorte.Next(2) == 0 ? -1 : 1) * sorte.Next(25, 46);
             }
-            for (int i = 0; i < 4; i++)
-            {
-                bool tem = i < peca.NumEtapas;
-                tela.Nome[i] = tem ? peca.Nome[i] : "";
-                tela.Min[i] = tem ? peca.Nominal[i] - peca.Tolerancia[i] : double.NaN;
-                tela.Max[i] = tem ? peca.Nominal[i] + peca.Tolerancia[i] : double.NaN;
-                tela.Resultado[i] = double.NaN;
-            }
+            tela.Preencher(peca);
             tela.Ativa = 0;
             tela.Tempo = 0;
             amostras.Clear();
@@ -154,7 +160,7 @@ namespace SubstitutoBancada
             if (tela.Oleo < 45) tela.Oleo += 0.5;
             int e = tela.Ativa;
             // O centro do alvo do assistente fica 4 acima do nominal.
-            tela.Debito = Math.Round(peca.Nominal[e] + 4 + GanhoReal * (peca.Angulo[e] - alvo[e]) + (sorte.NextDouble() - 0.5) * 0.8, 1);
+            tela.Debito = Math.Max(0, Math.Round(peca.Nominal[e] + 4 + GanhoReal * (peca.Angulo[e] - alvo[e]) + (sorte.NextDouble() - 0.5) * 0.8, 1));
             amostras.Add(tela.Debito);
             tela.Tempo++;
             if (tela.Tempo >= tela.Duracao)
