@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Globalization;
@@ -36,6 +37,9 @@ namespace AssistenteCalibracao
         public readonly BotaoModerno Gravar = new BotaoModerno();
         public readonly BotaoModerno NovaUnidade = new BotaoModerno();
         public readonly BotaoModerno CopiarGrupo = new BotaoModerno();
+        public readonly BotaoModerno AtualizarPadrao = new BotaoModerno();
+        public readonly BotaoModerno AtualizarPrograma = new BotaoModerno();
+        public readonly BotaoModerno Conversa = new BotaoModerno();
         readonly Timer sinal = new Timer();
         readonly Timer captura = new Timer();
         string token, usuario = "";
@@ -116,13 +120,29 @@ namespace AssistenteCalibracao
             Assistente.Controls.Add(LblArquivo);
             Assistente.Controls.Add(NovaUnidade);
             Assistente.Controls.Add(CopiarGrupo);
+            AtualizarPadrao.Text = "ATUALIZAR PADRÃO";
+            AtualizarPadrao.SetBounds(8, 504, Largura - 16, 30);
+            AtualizarPadrao.Click += delegate { BaixarPadrao(); };
+            AtualizarPrograma.Text = "ATUALIZAR PROGRAMA";
+            AtualizarPrograma.SetBounds(8, 540, Largura - 16, 30);
+            AtualizarPrograma.Click += delegate { BaixarPrograma(); };
+            Conversa.Text = "CONVERSA";
+            Conversa.SetBounds(8, 588, Largura - 16, 34);
+            Conversa.Click += delegate { new JanelaConversa(() => token, Status.Text).Show(); };
+            Assistente.Controls.Add(AtualizarPadrao);
+            Assistente.Controls.Add(AtualizarPrograma);
+            Assistente.Controls.Add(Conversa);
             Controls.Add(Assistente);
 
             sinal.Interval = 60000;
             sinal.Tick += delegate { Sinal(); };
             captura.Interval = 1000;
             captura.Tick += delegate { Capturar(); };
-            MostrarLogin("");
+            // Depois de se atualizar, o programa volta já entrado.
+            string tk, usu;
+            DateTime sinalAnterior;
+            if (Autoatualizacao.LerSessao(pasta, out tk, out usu, out sinalAnterior)) Comecar(tk, usu, sinalAnterior);
+            else MostrarLogin("");
         }
 
         /// <summary>Volta para a tela do QR Code, com o motivo no aviso.</summary>
@@ -428,6 +448,77 @@ namespace AssistenteCalibracao
             }
             LblArquivo.Text = "Copiei o ajuste para " + copiadas + " peça(s) do " + GrupoAtual.Nome + "."
                 + (recusas.Count > 0 ? " Não copiei: " + string.Join("; ", recusas.ToArray()) : "");
+        }
+   
+        /// <summary>ATUALIZAR PADRÃO: baixa o padrão publicado, mostra o que muda e pergunta.</summary>
+        void BaixarPadrao()
+        {
+            AtualizarPadrao.Enabled = false;
+            LblArquivo.Text = "Baixando o padrão...";
+            Login.EmSegundoPlano(this, () => new Login.Resposta { Ok = true, Mensagem = Atualizacao.Baixar() },
+                delegate(Login.Resposta r)
+                {
+                    AtualizarPadrao.Enabled = true;
+                    if (!r.Ok) { LblArquivo.Text = r.Mensagem; return; }
+                    string texto = r.Mensagem;
+                    List<Grupo> novos;
+                    if (!Atualizacao.Valido(texto, out novos)) { LblArquivo.Text = "O padrão baixado não tem grupos."; return; }
+                    List<string> dif = Atualizacao.Diferencas(Grupos, novos);
+                    string versao = Atualizacao.Versao(texto);
+                    if (dif.Count == 0) { LblArquivo.Text = "O padrão " + versao + " é o mesmo da bancada. Nada mudou."; return; }
+                    LblArquivo.Text = "Padrão " + versao + ": " + dif.Count + " diferença(s).";
+                    if (MessageBox.Show(this, "Padrão " + versao + ":\n\n" + string.Join("\n", dif.ToArray()) + "\n\nAplicar na bancada?",
+                            "Atualizar padrão", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+                        LblArquivo.Text = AplicarPadrao(texto);
+                });
+        }
+
+        /// <summary>Grava o padrão em grupos.txt, cria as peças novas e corrige as que já existem.</summary>
+        public string AplicarPadrao(string texto)
+        {
+            string arqGrupos = Path.Combine(pasta, "grupos.txt");
+            try { Atualizacao.Aplicar(arqGrupos, texto, copias, Grupos); }
+            catch (Exception ex) { return "Não gravei o padrão: " + ex.Message; }
+            Grupos = Grupo.Ler(arqGrupos);
+            List<string> semModelo = new List<string>(), erros = new List<string>();
+            int criadas = 0;
+            foreach (AtualizacaoPecas.PecaNova p in AtualizacaoPecas.PecasNovas(Cfg.PastaEus, Grupos, semModelo))
+            {
+                string erro;
+                if (AtualizacaoPecas.Criar(Cfg.PastaEus, p, out erro)) criadas++;
+                else erros.Add(erro);
+            }
+            int corrigidas = AtualizacaoPecas.CorrigirTodas(Cfg.PastaEus, Grupos, copias, erros);
+            if (Arquivo != null)
+            {
+                GrupoAtual = Grupo.DaPeca(Grupos, PecaAtual);
+                Reabrir();
+            }
+            return "Padrão aplicado: " + criadas + " peça(s) criada(s), " + corrigidas + " corrigida(s)."
+                + (semModelo.Count > 0 ? " Sem modelo: " + string.Join("; ", semModelo.ToArray()) + "." : "")
+                + (erros.Count > 0 ? " Erros: " + string.Join("; ", erros.ToArray()) + "." : "");
+        }
+
+        /// <summary>ATUALIZAR PROGRAMA: prepara a versão nova, pergunta, instala e reabre entrado.</summary>
+        void BaixarPrograma()
+        {
+            AtualizarPrograma.Enabled = false;
+            LblArquivo.Text = "Procurando versão nova...";
+            Autoatualizacao.Pacote pacote = null;
+            Login.EmSegundoPlano(this, delegate { pacote = Autoatualizacao.Preparar(pasta); return new Login.Resposta { Ok = true }; },
+                delegate(Login.Resposta r)
+                {
+                    AtualizarPrograma.Enabled = true;
+                    if (!r.Ok) { LblArquivo.Text = r.Mensagem; return; }
+                    if (pacote == null) { LblArquivo.Text = "O programa já está na versão mais nova (" + Autoatualizacao.Texto(Autoatualizacao.VersaoAtual) + ")."; return; }
+                    if (MessageBox.Show(this, "A versão " + Autoatualizacao.Texto(pacote.Versao) + " está pronta. Instalar e reabrir o programa?",
+                            "Atualizar programa", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+                    string erro;
+                    if (!Autoatualizacao.Instalar(pasta, pacote, out erro)) { LblArquivo.Text = "Não instalei: " + erro + " O programa continua como estava."; return; }
+                    if (token != null) Autoatualizacao.GuardarSessao(pasta, token, usuario, ultimoSinal);
+                    Process.Start(new ProcessStartInfo(Path.Combine(pasta, "AssistenteCalibracao.exe")) { UseShellExecute = false, WorkingDirectory = pasta });
+                    Application.Exit();
+                });
         }
     }
 }
