@@ -23,23 +23,23 @@ namespace AssistenteCalibracao
         readonly string copias;
         readonly string idBancada;
         /// <summary>Número da peça aberta; vazio sem peça.</summary>
-        public string PecaAtual = "";
+        string pecaAtual = "";
         public readonly Configuracao Cfg;
-        public List<Grupo> Grupos;
-        public readonly Historico Hist;
+        public List<Grupo> Grupos { get; private set; }
+        readonly Historico hist;
         public PainelLogin Entrada { get; private set; }
         public readonly Panel Assistente = new Panel();
         public readonly Label Status = new Label();
         public readonly Label LblPeca = new Label();
-        public readonly Label LblEtapa = new Label();
+        readonly Label lblEtapa = new Label();
         public readonly Label LblSugestao = new Label();
         public readonly Label LblArquivo = new Label();
         public readonly BotaoModerno Gravar = new BotaoModerno();
-        public readonly BotaoModerno NovaUnidade = new BotaoModerno();
-        public readonly BotaoModerno CopiarGrupo = new BotaoModerno();
-        public readonly BotaoModerno AtualizarPadrao = new BotaoModerno();
-        public readonly BotaoModerno AtualizarPrograma = new BotaoModerno();
-        public readonly BotaoModerno Conversa = new BotaoModerno();
+        readonly BotaoModerno novaUnidade = new BotaoModerno();
+        readonly BotaoModerno copiarGrupo = new BotaoModerno();
+        readonly BotaoModerno atualizarPadrao = new BotaoModerno();
+        readonly BotaoModerno atualizarPrograma = new BotaoModerno();
+        readonly BotaoModerno conversa = new BotaoModerno();
         readonly Timer sinal = new Timer();
         readonly Timer captura = new Timer();
         string token, usuario = "";
@@ -77,7 +77,7 @@ namespace AssistenteCalibracao
             ArquivoPeca.DistanciaBip = Cfg.DistanciaBip;
             ArquivoPeca.LimiteCorrecaoNominal = Cfg.LimiteCorrecaoNominal;
             Grupos = Grupo.Ler(Path.Combine(pasta, "grupos.txt"));
-            Hist = new Historico(Path.Combine(pasta, "historico.csv"));
+            hist = new Historico(Path.Combine(pasta, "historico.csv"));
             Autoatualizacao.Limpar(pasta);
             idBancada = Login.IdDaBancada(pasta);
 
@@ -89,9 +89,9 @@ namespace AssistenteCalibracao
             LblPeca.SetBounds(8, 34, Largura - 16, 36);
             LblPeca.ForeColor = Visual.Dourado;
             LblPeca.Font = new Font("Segoe UI", 9F, FontStyle.Bold);
-            LblEtapa.SetBounds(8, 72, Largura - 16, 36);
-            LblEtapa.ForeColor = Visual.Apagado;
-            LblEtapa.Font = new Font("Segoe UI", 8.5F);
+            lblEtapa.SetBounds(8, 72, Largura - 16, 36);
+            lblEtapa.ForeColor = Visual.Apagado;
+            lblEtapa.Font = new Font("Segoe UI", 8.5F);
             Status.SetBounds(8, 110, Largura - 16, 50);
             Status.ForeColor = Visual.Texto;
             Status.Font = new Font("Segoe UI", 9F);
@@ -100,7 +100,7 @@ namespace AssistenteCalibracao
             LblSugestao.Font = new Font("Segoe UI", 9.5F, FontStyle.Bold);
             Assistente.Controls.Add(titulo);
             Assistente.Controls.Add(LblPeca);
-            Assistente.Controls.Add(LblEtapa);
+            Assistente.Controls.Add(lblEtapa);
             Assistente.Controls.Add(Status);
             Assistente.Controls.Add(LblSugestao);
             Gravar.Text = "GRAVAR";
@@ -110,28 +110,28 @@ namespace AssistenteCalibracao
             LblArquivo.SetBounds(8, 296, Largura - 16, 120);
             LblArquivo.ForeColor = Visual.Apagado;
             LblArquivo.Font = new Font("Segoe UI", 8.5F);
-            NovaUnidade.Text = "NOVA UNIDADE";
-            NovaUnidade.SetBounds(8, 420, Largura - 16, 30);
-            NovaUnidade.Click += delegate { MarcarNovaUnidade(); };
-            CopiarGrupo.Text = "COPIAR PARA O GRUPO";
-            CopiarGrupo.SetBounds(8, 456, Largura - 16, 30);
-            CopiarGrupo.Click += delegate { CopiarParaOGrupo(); };
+            novaUnidade.Text = "NOVA UNIDADE";
+            novaUnidade.SetBounds(8, 420, Largura - 16, 30);
+            novaUnidade.Click += delegate { MarcarNovaUnidade(); };
+            copiarGrupo.Text = "COPIAR PARA O GRUPO";
+            copiarGrupo.SetBounds(8, 456, Largura - 16, 30);
+            copiarGrupo.Click += delegate { CopiarParaOGrupo(); };
             Assistente.Controls.Add(Gravar);
             Assistente.Controls.Add(LblArquivo);
-            Assistente.Controls.Add(NovaUnidade);
-            Assistente.Controls.Add(CopiarGrupo);
-            AtualizarPadrao.Text = "ATUALIZAR PADRÃO";
-            AtualizarPadrao.SetBounds(8, 504, Largura - 16, 30);
-            AtualizarPadrao.Click += delegate { BaixarPadrao(); };
-            AtualizarPrograma.Text = "ATUALIZAR PROGRAMA";
-            AtualizarPrograma.SetBounds(8, 540, Largura - 16, 30);
-            AtualizarPrograma.Click += delegate { BaixarPrograma(); };
-            Conversa.Text = "CONVERSA";
-            Conversa.SetBounds(8, 588, Largura - 16, 34);
-            Conversa.Click += delegate { new JanelaConversa(() => token, Status.Text).Show(); };
-            Assistente.Controls.Add(AtualizarPadrao);
-            Assistente.Controls.Add(AtualizarPrograma);
-            Assistente.Controls.Add(Conversa);
+            Assistente.Controls.Add(novaUnidade);
+            Assistente.Controls.Add(copiarGrupo);
+            atualizarPadrao.Text = "ATUALIZAR PADRÃO";
+            atualizarPadrao.SetBounds(8, 504, Largura - 16, 30);
+            atualizarPadrao.Click += delegate { BaixarPadrao(); };
+            atualizarPrograma.Text = "ATUALIZAR PROGRAMA";
+            atualizarPrograma.SetBounds(8, 540, Largura - 16, 30);
+            atualizarPrograma.Click += delegate { BaixarPrograma(); };
+            conversa.Text = "CONVERSA";
+            conversa.SetBounds(8, 588, Largura - 16, 34);
+            conversa.Click += delegate { new JanelaConversa(() => token, Status.Text).Show(); };
+            Assistente.Controls.Add(atualizarPadrao);
+            Assistente.Controls.Add(atualizarPrograma);
+            Assistente.Controls.Add(conversa);
             Controls.Add(Assistente);
 
             sinal.Interval = 60000;
@@ -231,7 +231,7 @@ namespace AssistenteCalibracao
             if (DateTime.Now - ultimoSinal > Login.Tolerancia) { Encerrar("Sessão encerrada: sem contato com o site há mais de uma hora."); return; }
             string tk = token;
             if (tk == null) return;
-            string peca = PecaAtual, texto = Status.Text;
+            string peca = pecaAtual, texto = Status.Text;
             Login.EmSegundoPlano(this,
                 () => Login.Post("/api/bancada/sinal", Login.Form("token", tk, "bancada", idBancada, "peca", peca, "texto", texto)),
                 delegate(Login.Resposta r)
@@ -241,7 +241,7 @@ namespace AssistenteCalibracao
                     else if (!r.SemInternet) Encerrar(r.Mensagem);
                 });
         }
-   
+
         /// <summary>Os pixels do bitmap, linha a linha, em ARGB.</summary>
         public static Imagem ParaImagem(Bitmap b)
         {
@@ -291,7 +291,8 @@ namespace AssistenteCalibracao
             {
                 pecaLida = l.Peca;
                 AbrirPeca(l.Peca);
-                etapa = -2;
+                etapa = -2;   // outra peça: a etapa recomeça, mesmo sendo a de mesmo número
+
             }
             if (Arquivo == null) return;
             if (l.EtapaAtiva != etapa)
@@ -301,9 +302,9 @@ namespace AssistenteCalibracao
                 inicioNoAlvo = null;
                 decidido = false;
             }
-            if (etapa < 0) { LblEtapa.Text = "Nenhuma etapa em teste."; return; }
+            if (etapa < 0) { lblEtapa.Text = "Nenhuma etapa em teste."; return; }
             CultureInfo ci = CultureInfo.InvariantCulture;
-            LblEtapa.Text = Calibrador.NomesEtapa[etapa] + " " + l.Min[etapa].ToString("0.0", ci) + "-" + l.Max[etapa].ToString("0.0", ci)
+            lblEtapa.Text = Calibrador.NomesEtapa[etapa] + " " + l.Min[etapa].ToString("0.0", ci) + "-" + l.Max[etapa].ToString("0.0", ci)
                 + " · débito " + l.DebitoAoVivo.ToString("0.0", ci) + " · óleo " + l.TemperaturaOleo.ToString("0.0", ci) + " °C";
             if (decidido || double.IsNaN(l.DebitoAoVivo)) return;
             if (double.IsNaN(l.TemperaturaOleo) || l.TemperaturaOleo < Cfg.TemperaturaMinimaOleo)
@@ -338,12 +339,12 @@ namespace AssistenteCalibracao
                 min = Math.Min(min, a.Value); max = Math.Max(max, a.Value);
             }
             double resultado = soma / n;
-            Medicao m = new Medicao { Quando = agora, Peca = PecaAtual, Etapa = etapa, Angulo = Arquivo.Angulo[etapa], Resultado = resultado };
-            List<Medicao> recentes = Hist.Recentes(PecaAtual, etapa);
+            Medicao m = new Medicao { Quando = agora, Peca = pecaAtual, Etapa = etapa, Angulo = Arquivo.Angulo[etapa], Resultado = resultado };
+            List<Medicao> recentes = hist.Recentes(pecaAtual, etapa);
             recentes.Add(m);
             Sugestao s = Calibrador.Calcular(Cfg, etapa, resultado, l.Min[etapa], l.Max[etapa], Arquivo.Angulo[etapa],
-                recentes, Hist.GanhoDoModelo(PecaAtual, etapa, agora), max - min > Cfg.OscilacaoForte);
-            Hist.Adicionar(m, s.Nominal, s.Texto);
+                recentes, hist.GanhoDoModelo(pecaAtual, etapa, agora), max - min > Cfg.OscilacaoForte);
+            hist.Adicionar(m, s.Nominal, s.Texto);
             Sugestao = s;
             etapaSugestao = etapa;
             Gravar.Enabled = s.AnguloNovo != s.AnguloAtual && !s.NaoResponde;
@@ -354,15 +355,15 @@ namespace AssistenteCalibracao
         /// <summary>A peça que a bancada mostra: o arquivo dela e o grupo.</summary>
         void AbrirPeca(string nome)
         {
-            PecaAtual = ArquivoPeca.CorrigirNumero(Cfg.PastaEus, nome);
+            pecaAtual = ArquivoPeca.CorrigirNumero(Cfg.PastaEus, nome);
             Sugestao = null;
             Gravar.Enabled = false;
             LblSugestao.Text = "";
             LblArquivo.Text = "";
-            string erro, caminho = ArquivoPeca.CaminhoDaPeca(Cfg.PastaEus, PecaAtual);
+            string erro, caminho = ArquivoPeca.CaminhoDaPeca(Cfg.PastaEus, pecaAtual);
             Arquivo = ArquivoPeca.Abrir(caminho, out erro);
-            GrupoAtual = Grupo.DaPeca(Grupos, PecaAtual);
-            LblPeca.Text = "Peça " + PecaAtual + "\n" + (GrupoAtual != null ? "Grupo " + GrupoAtual.Nome : "Sem grupo");
+            GrupoAtual = Grupo.DaPeca(Grupos, pecaAtual);
+            LblPeca.Text = "Peça " + pecaAtual + "\n" + (GrupoAtual != null ? "Grupo " + GrupoAtual.Nome : "Sem grupo");
             Status.Text = Arquivo == null ? erro : "";
             if (Arquivo == null) return;
 
@@ -425,15 +426,15 @@ namespace AssistenteCalibracao
         /// <summary>NOVA UNIDADE: as próximas sugestões começam sem o ganho da unidade anterior.</summary>
         public void MarcarNovaUnidade()
         {
-            Hist.MarcarNovaUnidade(PecaAtual);
-            LblArquivo.Text = "Nova unidade marcada para a peça " + PecaAtual + ".";
+            hist.MarcarNovaUnidade(pecaAtual);
+            LblArquivo.Text = "Nova unidade marcada para a peça " + pecaAtual + ".";
         }
 
         /// <summary>COPIAR PARA O GRUPO: o ajuste da peça aberta vai para as peças do grupo com o mesmo plano.</summary>
         public void CopiarParaOGrupo()
         {
             if (Arquivo == null) { LblArquivo.Text = "Nenhuma peça aberta."; return; }
-            if (GrupoAtual == null) { LblArquivo.Text = "A peça " + PecaAtual + " não está em nenhum grupo."; return; }
+            if (GrupoAtual == null) { LblArquivo.Text = "A peça " + pecaAtual + " não está em nenhum grupo."; return; }
             int copiadas = 0;
             List<string> recusas = new List<string>();
             foreach (KeyValuePair<string, string> par in Grupo.Arquivos(Cfg.PastaEus, GrupoAtual, new List<string>()))
@@ -449,16 +450,16 @@ namespace AssistenteCalibracao
             LblArquivo.Text = "Copiei o ajuste para " + copiadas + " peça(s) do " + GrupoAtual.Nome + "."
                 + (recusas.Count > 0 ? " Não copiei: " + string.Join("; ", recusas.ToArray()) : "");
         }
-   
+
         /// <summary>ATUALIZAR PADRÃO: baixa o padrão publicado, mostra o que muda e pergunta.</summary>
         void BaixarPadrao()
         {
-            AtualizarPadrao.Enabled = false;
+            atualizarPadrao.Enabled = false;
             LblArquivo.Text = "Baixando o padrão...";
             Login.EmSegundoPlano(this, () => new Login.Resposta { Ok = true, Mensagem = Atualizacao.Baixar() },
                 delegate(Login.Resposta r)
                 {
-                    AtualizarPadrao.Enabled = true;
+                    atualizarPadrao.Enabled = true;
                     if (!r.Ok) { LblArquivo.Text = r.Mensagem; return; }
                     string texto = r.Mensagem;
                     List<Grupo> novos;
@@ -491,7 +492,7 @@ namespace AssistenteCalibracao
             int corrigidas = AtualizacaoPecas.CorrigirTodas(Cfg.PastaEus, Grupos, copias, erros);
             if (Arquivo != null)
             {
-                GrupoAtual = Grupo.DaPeca(Grupos, PecaAtual);
+                GrupoAtual = Grupo.DaPeca(Grupos, pecaAtual);
                 Reabrir();
             }
             return "Padrão aplicado: " + criadas + " peça(s) criada(s), " + corrigidas + " corrigida(s)."
@@ -502,13 +503,13 @@ namespace AssistenteCalibracao
         /// <summary>ATUALIZAR PROGRAMA: prepara a versão nova, pergunta, instala e reabre entrado.</summary>
         void BaixarPrograma()
         {
-            AtualizarPrograma.Enabled = false;
+            atualizarPrograma.Enabled = false;
             LblArquivo.Text = "Procurando versão nova...";
             Autoatualizacao.Pacote pacote = null;
             Login.EmSegundoPlano(this, delegate { pacote = Autoatualizacao.Preparar(pasta); return new Login.Resposta { Ok = true }; },
                 delegate(Login.Resposta r)
                 {
-                    AtualizarPrograma.Enabled = true;
+                    atualizarPrograma.Enabled = true;
                     if (!r.Ok) { LblArquivo.Text = r.Mensagem; return; }
                     if (pacote == null) { LblArquivo.Text = "O programa já está na versão mais nova (" + Autoatualizacao.Texto(Autoatualizacao.VersaoAtual) + ")."; return; }
                     if (MessageBox.Show(this, "A versão " + Autoatualizacao.Texto(pacote.Versao) + " está pronta. Instalar e reabrir o programa?",
