@@ -9,12 +9,6 @@ namespace AssistenteCalibracao.Testes
     /// <summary>As atualizações e a conversa, contra o substituto dos sites (tests/testar.sh o começa).</summary>
     public class AtualizacaoTestes
     {
-        static ArquivoPeca Abrir(string caminho)
-        {
-            string erro;
-            return ArquivoPeca.Abrir(caminho, out erro);
-        }
-
         [Fact]
         public void PadraoDoSiteAplicadoCriaECorrigePecas()
         {
@@ -34,9 +28,9 @@ namespace AssistenteCalibracao.Testes
                 // A nova vem da primeira do grupo, com o número dela dentro do arquivo.
                 byte[] nova = File.ReadAllBytes(ArquivoPeca.CaminhoDaPeca(eus, "0445020153"));
                 Assert.Equal("0445020153", Encoding.ASCII.GetString(nova, 18, 10));
-                Assert.Equal(46.0, Abrir(ArquivoPeca.CaminhoDaPeca(eus, "0445020153")).Nominal[0]);
-                Assert.Equal(46.0, Abrir(ArquivoPeca.CaminhoDaPeca(eus, "0445020152")).Nominal[0]);
-                Assert.Equal(new[] { 1150, 1150, 1150, 1150 }, Abrir(ArquivoPeca.CaminhoDaPeca(eus, "0445020168")).Bip);
+                Assert.Equal(46.0, Comum.Abrir(ArquivoPeca.CaminhoDaPeca(eus, "0445020153")).Nominal[0]);
+                Assert.Equal(46.0, Comum.Abrir(ArquivoPeca.CaminhoDaPeca(eus, "0445020152")).Nominal[0]);
+                Assert.Equal(new[] { 1150, 1150, 1150, 1150 }, Comum.Abrir(ArquivoPeca.CaminhoDaPeca(eus, "0445020168")).Bip);
                 // De novo, nada muda.
                 Assert.Empty(Atualizacao.Diferencas(j.Grupos, novos));
             }

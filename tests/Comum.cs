@@ -29,5 +29,15 @@ namespace AssistenteCalibracao.Testes
             File.WriteAllText(Path.Combine(p, "configuracao.ini"), c.Texto() + string.Join("\r\n", extras) + "\r\n");
             return p;
         }
+
+        public static string Eus(string pasta, string numero) { return ArquivoPeca.CaminhoDaPeca(Path.Combine(pasta, "eus"), numero); }
+
+        public static ArquivoPeca Abrir(string caminho)
+        {
+            string erro;
+            ArquivoPeca p = ArquivoPeca.Abrir(caminho, out erro);
+            Assert.True(p != null, erro);
+            return p;
+        }
     }
 }

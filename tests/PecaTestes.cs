@@ -7,21 +7,11 @@ namespace AssistenteCalibracao.Testes
 {
     public class PecaTestes
     {
-        static string Eus(string pasta, string numero) { return ArquivoPeca.CaminhoDaPeca(Path.Combine(pasta, "eus"), numero); }
-
-        static ArquivoPeca Abrir(string caminho)
-        {
-            string erro;
-            ArquivoPeca p = ArquivoPeca.Abrir(caminho, out erro);
-            Assert.True(p != null, erro);
-            return p;
-        }
-
         /// <summary>A bancada mostrando a peça, com a etapa dada ativa, lida pela janela.</summary>
         static void Mostrar(JanelaPrincipal j, string numero, int etapa, double debito, DateTime quando)
         {
             TelaBancada t = new TelaBancada { Peca = numero, Ativa = etapa, Debito = debito, Oleo = 40, Duracao = 25, Tempo = quando.Second };
-            t.Preencher(Abrir(ArquivoPeca.CaminhoDaPeca(j.Cfg.PastaEus, numero)));
+            t.Preencher(Comum.Abrir(ArquivoPeca.CaminhoDaPeca(j.Cfg.PastaEus, numero)));
             j.Ler(LeitorTelaTestes.Imagem(t), quando);
         }
 
@@ -39,7 +29,7 @@ namespace AssistenteCalibracao.Testes
                 j.GravarSugestao();
                 Assert.False(j.Gravar.Enabled);
                 // A folga do ângulo 2 (1363 - 1210) segura em 1247, e o ângulo 2 anda junto até 1210.
-                ArquivoPeca p = Abrir(Eus(pasta, "0445020168"));
+                ArquivoPeca p = Comum.Abrir(Comum.Eus(pasta, "0445020168"));
                 Assert.Equal(1247, p.Angulo[3]);
                 Assert.Equal(1210, p.Angulo2[3]);
                 Assert.Equal(1247, j.Arquivo.Angulo[3]);
@@ -56,7 +46,7 @@ namespace AssistenteCalibracao.Testes
             {
                 Mostrar(j, "0445020151", 0, 45, DateTime.Now);
                 Assert.Contains("Padrão corrigido: POWER ângulo 2 1190>1185; TORQUE BIP 1200>1185", j.LblArquivo.Text);
-                ArquivoPeca p = Abrir(Eus(pasta, "0445020151"));
+                ArquivoPeca p = Comum.Abrir(Comum.Eus(pasta, "0445020151"));
                 Assert.Equal(1185, p.Angulo2[1]);
                 Assert.Equal(1185, p.Bip[2]);
                 Assert.Equal("", p.ForaDoPadrao(j.GrupoAtual));
@@ -68,7 +58,7 @@ namespace AssistenteCalibracao.Testes
             {
                 Mostrar(j, "0445020151", 0, 45, DateTime.Now);
                 Assert.StartsWith("Fora do padrão: POWER ângulo 2 1190>1185", j.LblArquivo.Text);
-                Assert.Equal(1190, Abrir(Eus(pasta, "0445020151")).Angulo2[1]);
+                Assert.Equal(1190, Comum.Abrir(Comum.Eus(pasta, "0445020151")).Angulo2[1]);
             }
         }
 
@@ -81,9 +71,9 @@ namespace AssistenteCalibracao.Testes
                 Mostrar(j, "0445020150", 0, 45, DateTime.Now);
                 j.CopiarParaOGrupo();
                 Assert.StartsWith("Copiei o ajuste para 1 peça(s) do GRUPO 0445.", j.LblArquivo.Text);
-                Assert.Equal(new[] { 1800, 2200, 2000, 1500 }, Abrir(Eus(pasta, "0445020151")).Angulo);
+                Assert.Equal(new[] { 1800, 2200, 2000, 1500 }, Comum.Abrir(Comum.Eus(pasta, "0445020151")).Angulo);
                 // A de três etapas é outro plano: fica como estava.
-                Assert.Equal(1820, Abrir(Eus(pasta, "0445020152")).Angulo[0]);
+                Assert.Equal(1820, Comum.Abrir(Comum.Eus(pasta, "0445020152")).Angulo[0]);
 
                 // A 0445020168 é o único arquivo do grupo dela; NOVA UNIDADE marca o histórico.
                 Mostrar(j, "0445020168", 0, 45, DateTime.Now);

@@ -7,14 +7,6 @@ namespace AssistenteCalibracao.Testes
 {
     public class RegrasPecaTestes
     {
-        static string Eus(string pasta, string numero) { return ArquivoPeca.CaminhoDaPeca(Path.Combine(pasta, "eus"), numero); }
-
-        static ArquivoPeca Abrir(string caminho)
-        {
-            string erro;
-            return ArquivoPeca.Abrir(caminho, out erro);
-        }
-
         static void Por(string caminho, int pos, short valor)
         {
             byte[] b = File.ReadAllBytes(caminho);
@@ -25,7 +17,7 @@ namespace AssistenteCalibracao.Testes
         [Fact]
         public void GravarAnguloRecusaEVoltaAtras()
         {
-            string pasta = Comum.Programa(), arq = Eus(pasta, "0445020150"), copias = Path.Combine(pasta, "copias");
+            string pasta = Comum.Programa(), arq = Comum.Eus(pasta, "0445020150"), copias = Path.Combine(pasta, "copias");
             string erro;
             Assert.False(ArquivoPeca.GravarAngulo(arq, 1, 2100, 2150, copias, out erro));
             Assert.Equal("O ângulo no arquivo é 2200, não 2100. Não gravei.", erro);
@@ -41,7 +33,7 @@ namespace AssistenteCalibracao.Testes
             Assert.Equal("A gravação não conferiu. Voltei o arquivo como estava.", erro);
             Assert.Equal(antes, File.ReadAllBytes(arq));
             Assert.True(ArquivoPeca.GravarAngulo(arq, 1, 2200, 2300, copias, out erro));
-            Assert.Equal(2300, Abrir(arq).Angulo[1]);
+            Assert.Equal(2300, Comum.Abrir(arq).Angulo[1]);
         }
 
         [Fact]
@@ -51,12 +43,12 @@ namespace AssistenteCalibracao.Testes
             bool mudou; string erro;
             // Aplicar etapas: três etapas com outros nomes, e o débito do grupo.
             Grupo g = Grupo.LerTexto("[E | aplicar etapas | etapas WARM/MAX POWER/IDLE | nominal 44/-/13]\n0445020150")[0];
-            string arq = Eus(pasta, "0445020150");
+            string arq = Comum.Eus(pasta, "0445020150");
             Assert.Equal("etapa 1 SANGRIA>WARM; WARM débito 45>44; etapa 2 POWER>MAX POWER; etapa 3 TORQUE>IDLE; IDLE débito 55>13; apaga etapa 4 M-LENTA",
-                Abrir(arq).ForaDoPadrao(g));
+                Comum.Abrir(arq).ForaDoPadrao(g));
             Assert.True(ArquivoPeca.CorrigirPadrao(arq, g, copias, out mudou, out erro), erro);
             Assert.True(mudou);
-            ArquivoPeca p = Abrir(arq);
+            ArquivoPeca p = Comum.Abrir(arq);
             Assert.Equal(new[] { "WARM", "MAX POWER", "IDLE", "" }, p.Nome);
             Assert.Equal(3, p.NumEtapas);
             Assert.Equal(44.0, p.Nominal[0]);
@@ -64,16 +56,16 @@ namespace AssistenteCalibracao.Testes
 
             // Etapas nomeadas: só a que tem o nome no arquivo, onde estiver.
             Grupo n = Grupo.LerTexto("[N | etapas TORQUE/SANGRIA | velocidade 650/520 | bip 1100/1100]\n0445020151")[0];
-            arq = Eus(pasta, "0445020151");
+            arq = Comum.Eus(pasta, "0445020151");
             Assert.True(ArquivoPeca.CorrigirPadrao(arq, n, copias, out mudou, out erro), erro);
-            p = Abrir(arq);
+            p = Comum.Abrir(arq);
             Assert.Equal(new[] { 520, 700, 650, 400 }, p.Rotacao);
             Assert.Equal(new[] { 1100, 1185, 1100, 1185 }, p.Bip);
             Assert.Equal(1190, p.Angulo2[1]);
 
             // Sem grupo: o padrão fixo de fábrica.
             Assert.True(ArquivoPeca.CorrigirPadrao(arq, null, copias, out mudou, out erro), erro);
-            p = Abrir(arq);
+            p = Comum.Abrir(arq);
             Assert.Equal(ArquivoPeca.VelocidadePadrao, p.Rotacao);
             Assert.Equal(new[] { 1185, 1185, 1185, 1185 }, p.Bip);
             Assert.Equal(1185, p.Angulo2[1]);
@@ -87,13 +79,13 @@ namespace AssistenteCalibracao.Testes
         {
             string pasta = Comum.Programa(), copias = Path.Combine(pasta, "copias");
             string erro;
-            ArquivoPeca origem = Abrir(Eus(pasta, "0445020150"));
-            Assert.False(ArquivoPeca.CopiarAjuste(origem, Eus(pasta, "0445020150"), copias, out erro));
+            ArquivoPeca origem = Comum.Abrir(Comum.Eus(pasta, "0445020150"));
+            Assert.False(ArquivoPeca.CopiarAjuste(origem, Comum.Eus(pasta, "0445020150"), copias, out erro));
             Assert.Equal("É a mesma peça", erro);
-            Assert.False(ArquivoPeca.CopiarAjuste(origem, Eus(pasta, "0445020152"), copias, out erro));
+            Assert.False(ArquivoPeca.CopiarAjuste(origem, Comum.Eus(pasta, "0445020152"), copias, out erro));
             Assert.Equal("Tem 3 etapas e o modelo tem 4. Não copiei.", erro);
             Por(origem.Caminho, 330 + 42, 1810);
-            Assert.False(ArquivoPeca.CopiarAjuste(origem, Eus(pasta, "0445020151"), copias, out erro));
+            Assert.False(ArquivoPeca.CopiarAjuste(origem, Comum.Eus(pasta, "0445020151"), copias, out erro));
             Assert.Equal("O arquivo do modelo mudou. Abra de novo.", erro);
             Assert.False(Directory.Exists(copias));
         }
