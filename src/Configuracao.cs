@@ -92,7 +92,8 @@ namespace AssistenteCalibracao
                         valores[linha.Substring(0, igual).Trim().ToLowerInvariant()] = linha.Substring(igual + 1).Trim();
                     }
             }
-            catch { }
+            // Arquivo que não se lê (preso por outro programa): vale o padrão, e ele não é regravado.
+            catch { return cfg; }
 
             int versaoArquivo = 0;
             string txtVersao;
@@ -188,6 +189,7 @@ namespace AssistenteCalibracao
               "segundos_resultado=" + SegundosResultado + "\r\n" +
               "segundos_resultado_sangria=" + SegundosResultadoSangria + "\r\n" +
               "segundos_resultado_mlenta=" + SegundosResultadoMLenta + "\r\n" +
+              "temperatura_minima_oleo=" + TemperaturaMinimaOleo.ToString("0.##", ci) + "\r\n" +
               "angulo_baixo=" + AnguloBaixo + "\r\n" +
               "debito_resgate=" + DebitoResgate.ToString("0.##", ci) + "\r\n" +
               "angulo_resgate=" + AnguloResgate + "\r\n" +

@@ -112,11 +112,16 @@ namespace AssistenteCalibracao.Testes
         public void ConfiguracaoReleVersaoAntigaEValoresForaDaFaixa()
         {
             string arq = Path.Combine(Comum.Pasta(), "configuracao.ini");
-            Configuracao c = new Configuracao { PastaEus = "/eus", AlvoAcimaMin = 2.5, GanhoPadrao = 0.75, CorrigirPadrao = false };
+            Configuracao c = new Configuracao { PastaEus = "/eus", AlvoAcimaMin = 2.5, GanhoPadrao = 0.75, CorrigirPadrao = false, TemperaturaMinimaOleo = 40 };
             c.AnguloMax[3] = 3000;
             File.WriteAllText(arq, c.Texto());
             Configuracao lida = Configuracao.Carregar(arq);
             Assert.Equal(c.Texto(), lida.Texto());
+            Assert.Equal(40, lida.TemperaturaMinimaOleo);
+            // Arquivo que outro programa segura sem deixar ler: vale o padrão, e o arquivo fica como está.
+            using (new FileStream(arq, FileMode.Open, FileAccess.Read, FileShare.Write))
+                Assert.Equal(1.0, Configuracao.Carregar(arq).GanhoPadrao);
+            Assert.Equal(c.Texto(), File.ReadAllText(arq));
 
             File.WriteAllText(arq, "versao=3\npasta_eus=/velha\nganho_padrao=2\n");
             lida = Configuracao.Carregar(arq);
