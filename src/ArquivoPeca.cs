@@ -108,8 +108,10 @@ namespace AssistenteCalibracao
             {
                 // Se o número existe como está, é ele.
                 if (File.Exists(CaminhoDaPeca(pastaEus, peca))) return peca;
-                // Mesma consulta da última vez: devolve o resultado guardado.
-                if (peca == ultimaLida) return ultimaCorrigida;
+                // Mesma consulta da última vez, na mesma pasta e sem arquivo criado, apagado ou
+                // renomeado nela desde então: devolve o resultado guardado.
+                string consulta = pastaEus + "|" + Directory.GetLastWriteTimeUtc(pastaEus).Ticks + "|" + peca;
+                if (consulta == ultimaLida) return ultimaCorrigida;
                 // Spaces are removed and case is ignored on both sides. Lengths must then be
                 // equal, so a character that was added or left out is never matched.
                 string alvo = peca.Replace(" ", "").ToUpperInvariant();
@@ -144,7 +146,7 @@ namespace AssistenteCalibracao
                     if (custo < melhorCusto) { melhorCusto = custo; melhor = nome; achados = 1; }
                     else if (custo == melhorCusto) achados++;
                 }
-                ultimaLida = peca;
+                ultimaLida = consulta;
                 ultimaCorrigida = achados == 1 ? melhor : peca;
                 return ultimaCorrigida;
             }
