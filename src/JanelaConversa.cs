@@ -30,6 +30,7 @@ namespace AssistenteCalibracao
         string ultimo = "";
         string para = escolhido;
         string eu = "";
+        ContextMenuStrip menu;
 
         public class Msg
         {
@@ -105,8 +106,9 @@ namespace AssistenteCalibracao
             // The first read runs as soon as the window appears instead of waiting 3 s. The caret
             // goes to the end of the initial text.
             Shown += delegate { Ler(); timer.Start(); caixa.Focus(); caixa.SelectionStart = caixa.Text.Length; };
-            // Stopping the timer keeps ticks from firing after the window has closed.
-            FormClosed += delegate { timer.Stop(); };
+            // Stopping the timer keeps ticks from firing after the window has closed, and the last
+            // message menu is released with the window.
+            FormClosed += delegate { timer.Stop(); if (menu != null) menu.Dispose(); };
         }
 
         /// <summary>Recursos ficam embutidos no .exe. Se faltar um, a janela segue sem ele.</summary>
@@ -147,14 +149,17 @@ namespace AssistenteCalibracao
             // timer. Without a token, the flag is never set.
             if (lendo) return;
             lendo = true;
+            string pedido = para;
             Login.EmSegundoPlano(this,
-                () => Login.Post("/api/bancada/conversa", Login.Form("token", tk, "acao", "ler", "para", para)),
+                () => Login.Post("/api/bancada/conversa", Login.Form("token", tk, "acao", "ler", "para", pedido)),
                 delegate(Login.Resposta r)
                 {
                     // The flag is cleared before the disposed check, so it cannot stay set.
                     lendo = false;
                     // The window may have closed while the request was running.
                     if (IsDisposed) return;
+                    // O usuário trocou de contato enquanto esta leitura corria: lê o contato de agora.
+                    if (pedido != para) { Ler(); return; }
                     string q;
                     // The "eu" field is read even when the request failed, as long as fields came
                     // back.
@@ -216,7 +221,9 @@ namespace AssistenteCalibracao
         void MenuMensagem(Msg m, Point pt)
         {
             if (m.Id == "") return;
-            ContextMenuStrip cm = new ContextMenuStrip();
+            // Um menu por vez: o da bolha anterior já fechou e é liberado aqui.
+            if (menu != null) menu.Dispose();
+            ContextMenuStrip cm = menu = new ContextMenuStrip();
             // Deleting for everyone is offered only for the user's own messages that are not
             // already deleted.
             if (m.Minha && !m.Apagada)
@@ -252,8 +259,9 @@ namespace AssistenteCalibracao
                 {
                     if (IsDisposed) return;
                     if (!r.Ok) { status.Text = r.SemInternet ? "Sem internet. Não apaguei." : r.Mensagem; return; }
-                    // Clearing the snapshot makes the following read redraw and scroll to the end.
-                    ultimo = "";
+                    // A null snapshot matches no list, not even the empty one left when the last
+                    // message goes, so the following read redraws and scrolls to the end.
+                    ultimo = null;
                     Ler();
                 });
         }
