@@ -140,7 +140,7 @@ namespace AssistenteCalibracao
                     }
                     if (!ok || outros > 6) continue;
                     // Um dígito trocado pesa mais que uma letra diferente.
-                    int custo = dig * PassoTravadoMLenta + outros;
+                    int custo = dig * 10 + outros;
                     // Ties at the best cost are counted. With more than one best candidate, or
                     // none at all, the typed value comes back unchanged.
                     if (custo < melhorCusto) { melhorCusto = custo; melhor = nome; achados = 1; }
@@ -452,8 +452,8 @@ namespace AssistenteCalibracao
                 {
                     int atual = BitConverter.ToInt16(b, pos + 48);
                     // A máquina grava o débito em décimos: 195, 185.
-                    if (atual != nom * PassoTravadoMLenta && SegueOGrupo(atual / 10.0, nom, g.NominaisAntes, e))
-                        m.Add(new MudancaNomeada { Pos = pos + 48, Atual = atual, Certo = nom * PassoTravadoMLenta, Texto = nome + " débito " + (atual / 10.0).ToString("0.#", pt) + ">" + nom });
+                    if (atual != nom * 10 && SegueOGrupo(atual / 10.0, nom, g.NominaisAntes, e))
+                        m.Add(new MudancaNomeada { Pos = pos + 48, Atual = atual, Certo = nom * 10, Texto = nome + " débito " + (atual / 10.0).ToString("0.#", pt) + ">" + nom });
                 }
             }
             return m;
@@ -581,16 +581,16 @@ namespace AssistenteCalibracao
                 }
                 int nominalCerto = ValorDoGrupo(g.Nominal, i, 0);
                 int nominalAtual = BitConverter.ToInt16(n, pos + 48);
-                if (nominalCerto > 0 && nominalAtual != nominalCerto * PassoTravadoMLenta)
+                if (nominalCerto > 0 && nominalAtual != nominalCerto * 10)
                 {
-                    PorInt16(n, pos + 48, nominalCerto * PassoTravadoMLenta);
+                    PorInt16(n, pos + 48, nominalCerto * 10);
                     oque.Add(nomeCerto + " débito " + (nominalAtual / 10.0).ToString("0.#", pt) + ">" + nominalCerto);
                 }
                 int desvioCerto = ValorDoGrupo(g.Desvio, i, 0);
                 int desvioAtual = BitConverter.ToInt16(n, pos + 50);
-                if (desvioCerto > 0 && desvioAtual != desvioCerto * PassoTravadoMLenta)
+                if (desvioCerto > 0 && desvioAtual != desvioCerto * 10)
                 {
-                    PorInt16(n, pos + 50, desvioCerto * PassoTravadoMLenta);
+                    PorInt16(n, pos + 50, desvioCerto * 10);
                     oque.Add(nomeCerto + " desvio " + (desvioAtual / 10.0).ToString("0.#", pt) + ">" + desvioCerto);
                 }
             }
@@ -692,8 +692,8 @@ namespace AssistenteCalibracao
                 if (bloco < 0 || InicioEtapas + (bloco + 1) * TamanhoEtapa > n.Length) continue;
                 int pos = InicioEtapas + bloco * TamanhoEtapa + 50;
                 int atual = BitConverter.ToInt16(n, pos);
-                if (atual == cert * PassoTravadoMLenta) continue;
-                PorInt16(n, pos, cert * PassoTravadoMLenta);
+                if (atual == cert * 10) continue;
+                PorInt16(n, pos, cert * 10);
                 string nome = NomeLatino(n, InicioEtapas + bloco * TamanhoEtapa + 4);
                 oque.Add((IsAscii(nome) ? nome : "etapa " + (bloco + 1)) + " desvio " + (atual / 10.0).ToString("0.#", pt) + ">" + cert);
             }
