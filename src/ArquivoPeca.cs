@@ -418,7 +418,7 @@ namespace AssistenteCalibracao
         private static List<MudancaNomeada> MudancasNomeadas(byte[] b, Grupo g)
         {
             List<MudancaNomeada> m = new List<MudancaNomeada>();
-            CultureInfo pt = CultureInfo.InvariantCulture;
+            CultureInfo ci = CultureInfo.InvariantCulture;
             for (int e = 0; e < g.Etapas.Length; e++)
             {
                 int bloco = BlocoDaEtapa(b, g.Etapas[e]);
@@ -453,7 +453,7 @@ namespace AssistenteCalibracao
                     int atual = BitConverter.ToInt16(b, pos + 48);
                     // A máquina grava o débito em décimos: 195, 185.
                     if (atual != nom * 10 && SegueOGrupo(atual / 10.0, nom, g.NominaisAntes, e))
-                        m.Add(new MudancaNomeada { Pos = pos + 48, Atual = atual, Certo = nom * 10, Texto = nome + " débito " + (atual / 10.0).ToString("0.#", pt) + ">" + nom });
+                        m.Add(new MudancaNomeada { Pos = pos + 48, Atual = atual, Certo = nom * 10, Texto = nome + " débito " + (atual / 10.0).ToString("0.#", ci) + ">" + nom });
                 }
             }
             return m;
@@ -554,7 +554,7 @@ namespace AssistenteCalibracao
 
             // Changes go to a copy, so b stays usable as the backup.
             byte[] n = (byte[])b.Clone();
-            CultureInfo pt = CultureInfo.InvariantCulture;
+            CultureInfo ci = CultureInfo.InvariantCulture;
             // Nome, débito e desvio do grupo, por etapa. Débito e desvio vão em décimos.
             for (int i = 0; i < certo.Length; i++)
             {
@@ -584,14 +584,14 @@ namespace AssistenteCalibracao
                 if (nominalCerto > 0 && nominalAtual != nominalCerto * 10)
                 {
                     PorInt16(n, pos + 48, nominalCerto * 10);
-                    oque.Add(nomeCerto + " débito " + (nominalAtual / 10.0).ToString("0.#", pt) + ">" + nominalCerto);
+                    oque.Add(nomeCerto + " débito " + (nominalAtual / 10.0).ToString("0.#", ci) + ">" + nominalCerto);
                 }
                 int desvioCerto = ValorDoGrupo(g.Desvio, i, 0);
                 int desvioAtual = BitConverter.ToInt16(n, pos + 50);
                 if (desvioCerto > 0 && desvioAtual != desvioCerto * 10)
                 {
                     PorInt16(n, pos + 50, desvioCerto * 10);
-                    oque.Add(nomeCerto + " desvio " + (desvioAtual / 10.0).ToString("0.#", pt) + ">" + desvioCerto);
+                    oque.Add(nomeCerto + " desvio " + (desvioAtual / 10.0).ToString("0.#", ci) + ">" + desvioCerto);
                 }
             }
             // Etapa que sobra: o bloco dela é zerado.
@@ -681,21 +681,21 @@ namespace AssistenteCalibracao
             // of every stage.
             if (g == null || g.Desvio == null || g.Estrutura || b.Length < InicioEtapas + TamanhoEtapa) return null;
             byte[] n = (byte[])b.Clone();
-            CultureInfo pt = CultureInfo.InvariantCulture;
+            CultureInfo ci = CultureInfo.InvariantCulture;
             int total = g.Etapas != null ? g.Etapas.Length : 4;
             for (int i = 0; i < total; i++)
             {
-                int cert = ValorDoGrupo(g.Desvio, i, 0);
-                if (cert <= 0) continue;
+                int desvioCerto = ValorDoGrupo(g.Desvio, i, 0);
+                if (desvioCerto <= 0) continue;
                 int bloco = BlocoDoGrupo(n, g, i);
                 // Blocks that do not fit in the file are skipped, not written.
                 if (bloco < 0 || InicioEtapas + (bloco + 1) * TamanhoEtapa > n.Length) continue;
                 int pos = InicioEtapas + bloco * TamanhoEtapa + 50;
                 int atual = BitConverter.ToInt16(n, pos);
-                if (atual == cert * 10) continue;
-                PorInt16(n, pos, cert * 10);
+                if (atual == desvioCerto * 10) continue;
+                PorInt16(n, pos, desvioCerto * 10);
                 string nome = NomeLatino(n, InicioEtapas + bloco * TamanhoEtapa + 4);
-                oque.Add((IsAscii(nome) ? nome : "etapa " + (bloco + 1)) + " desvio " + (atual / 10.0).ToString("0.#", pt) + ">" + cert);
+                oque.Add((IsAscii(nome) ? nome : "etapa " + (bloco + 1)) + " desvio " + (atual / 10.0).ToString("0.#", ci) + ">" + desvioCerto);
             }
             return oque.Count > 0 ? n : null;
         }
@@ -769,18 +769,18 @@ namespace AssistenteCalibracao
         {
             // Each step makes its own backup and reread check. A later failure leaves the earlier
             // steps written, and mudou still reports them.
-            bool mE = false;
+            bool mudouEstrutura = false;
             if (g != null && g.Estrutura)
             {
-                if (!GravarEstrutura(caminho, g, pastaBackup, out mE, out erro)) { mudou = false; return false; }
+                if (!GravarEstrutura(caminho, g, pastaBackup, out mudouEstrutura, out erro)) { mudou = false; return false; }
             }
-            bool mP;
-            bool r = CorrigirPadraoDoGrupo(caminho, g, pastaBackup, out mP, out erro);
-            mudou = mP || mE;
+            bool mudouPadrao;
+            bool r = CorrigirPadraoDoGrupo(caminho, g, pastaBackup, out mudouPadrao, out erro);
+            mudou = mudouPadrao || mudouEstrutura;
             if (!r) return false;
-            bool mD; string e3;
-            if (!GravarDesvio(caminho, g, pastaBackup, out mD, out e3)) { erro = e3; return false; }
-            mudou = mudou || mD;
+            bool mudouDesvio; string erroDesvio;
+            if (!GravarDesvio(caminho, g, pastaBackup, out mudouDesvio, out erroDesvio)) { erro = erroDesvio; return false; }
+            mudou = mudou || mudouDesvio;
             return true;
         }
 
@@ -889,9 +889,9 @@ namespace AssistenteCalibracao
                 if (Bip[i] != bipCerto)
                     sb.Append(Nome[i]).Append(" BIP ").Append(Bip[i]).Append(">").Append(bipCerto).Append("; ");
 
-                int cert = Bip2PadraoDe(i, duasValvulas);
-                if (Bip2[i] != cert)
-                    sb.Append(Nome[i]).Append(" BIP 2 ").Append(Bip2[i]).Append(">").Append(cert).Append("; ");
+                int bip2Certo = Bip2PadraoDe(i, duasValvulas);
+                if (Bip2[i] != bip2Certo)
+                    sb.Append(Nome[i]).Append(" BIP 2 ").Append(Bip2[i]).Append(">").Append(bip2Certo).Append("; ");
 
                 int a2 = Angulo2Padrao(i, duasValvulas);
                 if (Angulo2[i] != a2)
