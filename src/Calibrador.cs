@@ -122,12 +122,12 @@ namespace AssistenteCalibracao
                 bool usei = false;
                 for (int i = 0, k = historicoEtapa.Count - 1; k >= 1 && i < 6; k--, i++)
                 {
-                    var old = historicoEtapa[k - 1]; var novo = historicoEtapa[k];
+                    var anterior = historicoEtapa[k - 1]; var novo = historicoEtapa[k];
                     // A pair counts as unresponsive when the angle moved at least 30 points but
                     // flow changed less than 1 mm3. Three such pairs among those inspected stop
                     // the suggestion.
-                    if (Math.Abs(novo.Angulo - old.Angulo) >= 30 && Math.Abs(novo.Resultado - old.Resultado) < 1.0) trocasBrutas++;
-                    double g = GanhoDoPar(old, novo);
+                    if (Math.Abs(novo.Angulo - anterior.Angulo) >= 30 && Math.Abs(novo.Resultado - anterior.Resultado) < 1.0) trocasBrutas++;
+                    double g = GanhoDoPar(anterior, novo);
                     if (!usei && !double.IsNaN(g)) { s.Ganho = g; s.Origem = OrigemGanho.Unidade; usei = true; }
                 }
             }
@@ -148,23 +148,23 @@ namespace AssistenteCalibracao
             if (passo > cfg.PassoMaximo) passo = cfg.PassoMaximo;
             if (passo < -cfg.PassoMaximo) passo = -cfg.PassoMaximo;
 
-            int novo2 = anguloAtual + passo;
+            int anguloNovo = anguloAtual + passo;
             // Stages outside 0..3 skip the clamp.
             if (etapa >= 0 && etapa < 4)
             {
-                if (novo2 > cfg.AnguloMax[etapa]) { novo2 = cfg.AnguloMax[etapa]; s.NoLimite = true; }
-                if (novo2 < cfg.AnguloMin[etapa]) { novo2 = cfg.AnguloMin[etapa]; s.NoLimite = true; }
+                if (anguloNovo > cfg.AnguloMax[etapa]) { anguloNovo = cfg.AnguloMax[etapa]; s.NoLimite = true; }
+                if (anguloNovo < cfg.AnguloMin[etapa]) { anguloNovo = cfg.AnguloMin[etapa]; s.NoLimite = true; }
             }
-            s.AnguloNovo = novo2;
+            s.AnguloNovo = anguloNovo;
             // Recomputed after clamping, so the text shows the move actually suggested.
-            s.Passo = novo2 - anguloAtual;
+            s.Passo = anguloNovo - anguloAtual;
             if (s.Passo == 0 && s.NoLimite)
             {
                 s.Texto = "Ângulo já está no limite de segurança. Verifique a unidade.";
                 return s;
             }
             s.Texto = (faltam > 0 ? "Débito abaixo. Aumente " : "Débito acima. Diminua ") + Math.Abs(s.Passo)
-                      + " ponto(s): de " + anguloAtual + " para " + novo2 + ".";
+                      + " ponto(s): de " + anguloAtual + " para " + anguloNovo + ".";
             if (s.NoLimite) s.Texto += " (parou no limite de segurança)";
             return s;
         }
