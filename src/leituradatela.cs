@@ -88,7 +88,7 @@ namespace AssistenteCalibracao
             }
 
             // Resultado e faixa de cada uma das quatro etapas.
-            int conFaixa = 0;
+            int faixasLidas = 0;
             for (int i = 0; i < 4; i++)
             {
                 double v;
@@ -101,7 +101,7 @@ namespace AssistenteCalibracao
                 // position is rejected, so a range whose minimum begins with a minus sign is never
                 // read.
                 if (h > 0 && Ocr.Numero(faixa.Substring(0, h), out a) && Ocr.Numero(faixa.Substring(h + 1), out b) && b > a)
-                { r.Min[i] = a; r.Max[i] = b; conFaixa++; }
+                { r.Min[i] = a; r.Max[i] = b; faixasLidas++; }
                 else r.Min[i] = r.Max[i] = double.NaN;
             }
 
@@ -115,11 +115,11 @@ namespace AssistenteCalibracao
             if (Ocr.Numero(Ocr.Ler(im, TemperaturaOleo), out x) && x > -20 && x < 150) r.TemperaturaOleo = x;
 
             // Se só três faixas foram lidas e falta a da quarta linha, o conjunto tem três etapas.
-            bool tresEtapas = conFaixa == 3 && double.IsNaN(r.Min[3]);
+            bool tresEtapas = faixasLidas == 3 && double.IsNaN(r.Min[3]);
             r.NumEtapas = tresEtapas ? 3 : 4;
             // A part name counts only with five or more characters and no '?'. Three ranges are
             // accepted only when the missing one is the fourth row.
-            r.TelaDeTeste = (conFaixa == 4 || tresEtapas) && r.Peca.Length >= 5 && r.Peca.IndexOf('?') < 0;
+            r.TelaDeTeste = (faixasLidas == 4 || tresEtapas) && r.Peca.Length >= 5 && r.Peca.IndexOf('?') < 0;
             if (!r.TelaDeTeste && r.Erro == "") r.Erro = "Tela de teste não encontrada";
             return r;
         }
