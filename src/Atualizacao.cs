@@ -24,7 +24,7 @@ namespace AssistenteCalibracao
         public static string Baixar()
         {
             // SEM CACHE NENHUM: o endereço muda a cada chamada.
-            string url = "https://calibracao.example/api/bancada/padrao?t=" + DateTime.Now.Ticks.ToString();
+            string url = Endereco + "?t=" + DateTime.Now.Ticks.ToString();
             // Keeps only the first failure from the first two paths, so the final message names
             // the earliest cause.
             string erroUm = null;
@@ -92,10 +92,10 @@ namespace AssistenteCalibracao
                 }
 
                 // Uses the inner exception's message when there is one.
-                string fezReal = e.InnerException != null ? e.InnerException.Message : e.Message;
+                string motivo = e.InnerException != null ? e.InnerException.Message : e.Message;
 
                 if (erroUm == null) {
-                    erroUm = fezReal;
+                    erroUm = motivo;
                 }
 
                 segura = true;
