@@ -143,7 +143,7 @@ namespace AssistenteCalibracao
                 }
                 conexao.Flush();
 
-                MemoryStream meio = new MemoryStream();
+                MemoryStream resposta = new MemoryStream();
                 byte[] buffer = new byte[8192];
                 int lidos;
                 try
@@ -152,7 +152,7 @@ namespace AssistenteCalibracao
                     // the response.
                     while ((lidos = conexao.Read(buffer, 0, buffer.Length)) > 0)
                     {
-                        meio.Write(buffer, 0, lidos);
+                        resposta.Write(buffer, 0, lidos);
                     }
                 }
                 catch (TlsNoCloseNotifyException)
@@ -162,7 +162,7 @@ namespace AssistenteCalibracao
                 // A failure while closing is ignored because the full response is already in
                 // memory.
                 try { tls.Close(); } catch { }
-                return Separar(meio.ToArray(), out status);
+                return Separar(resposta.ToArray(), out status);
             }
         }
 
@@ -204,40 +204,40 @@ namespace AssistenteCalibracao
                 }
             }
             int inicio = fim + 4;
-            MemoryStream corpoM = new MemoryStream();
+            MemoryStream corpo = new MemoryStream();
             if (!chunked)
             {
-                corpoM.Write(r, inicio, r.Length - inicio);
-                return corpoM.ToArray();
+                corpo.Write(r, inicio, r.Length - inicio);
+                return corpo.ToArray();
             }
             // chunked: tamanho em hex, \r\n, dado, \r\n, repete até chunk 0
-            int i2 = inicio;
-            while (i2 < r.Length)
+            int pos = inicio;
+            while (pos < r.Length)
             {
-                int fimLinha = i2;
+                int fimLinha = pos;
                 while (fimLinha + 1 < r.Length && !(r[fimLinha] == 13 && r[fimLinha + 1] == 10))
                 {
                     fimLinha++;
                 }
                 // Chunk extensions after ';' are dropped, e.g. "1a;x=y" gives 26. A size that is
                 // not hex makes Convert.ToInt32 throw.
-                string tam = Encoding.ASCII.GetString(r, i2, fimLinha - i2).Split(';')[0].Trim();
+                string tam = Encoding.ASCII.GetString(r, pos, fimLinha - pos).Split(';')[0].Trim();
                 int tamanho = Convert.ToInt32(tam, 16);
                 if (tamanho == 0)
                 {
                     break;
                 }
                 int ini = fimLinha + 2;
-                int avail = r.Length - ini;
+                int disponivel = r.Length - ini;
                 // A short last chunk copies only the bytes that arrived. The next offset then
                 // passes r.Length and the loop ends.
-                int ler = tamanho < avail ? tamanho : avail;
-                corpoM.Write(r, ini, ler);
-                // This skips the data and its trailing \r\n. Example: "5\r\nhello\r\n" at i2=0
-                // gives fimLinha=1, ini=3, next i2=10. Trailers after the 0 chunk are not read.
-                i2 = ini + tamanho + 2;
+                int ler = tamanho < disponivel ? tamanho : disponivel;
+                corpo.Write(r, ini, ler);
+                // This skips the data and its trailing \r\n. Example: "5\r\nhello\r\n" at pos=0
+                // gives fimLinha=1, ini=3, next pos=10. Trailers after the 0 chunk are not read.
+                pos = ini + tamanho + 2;
             }
-            return corpoM.ToArray();
+            return corpo.ToArray();
         }
 
         // ---------------------------------------------------------------
