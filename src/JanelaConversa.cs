@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Text;
 using System.Windows.Forms;
-using AssistenteCalibracao;
 
 namespace AssistenteCalibracao
 {
@@ -236,14 +235,13 @@ namespace AssistenteCalibracao
                 };
                 cm.Items.Add(todos);
             }
-            // This local shadows the field eu inside this method.
-            ToolStripMenuItem eu = new ToolStripMenuItem("Apagar para mim");
-            eu.Click += delegate
+            ToolStripMenuItem mim = new ToolStripMenuItem("Apagar para mim");
+            mim.Click += delegate
             {
                 if (MessageBox.Show(this, "Apagar só da sua conversa? A outra pessoa continua vendo.",
                         "Apagar", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes) Apagar(m.Id, false);
             };
-            cm.Items.Add(eu);
+            cm.Items.Add(mim);
             cm.Show(chat, pt);
         }
 
@@ -314,15 +312,15 @@ namespace AssistenteCalibracao
                 Graphics g = e.Graphics; g.Clear(Barra);
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 g.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                Rectangle cor = new Rectangle(12, 8, 46, 46);
-                using (SolidBrush f = new SolidBrush(Visual.Cartao)) g.FillEllipse(f, cor);
+                Rectangle circulo = new Rectangle(12, 8, 46, 46);
+                using (SolidBrush f = new SolidBrush(Visual.Cartao)) g.FillEllipse(f, circulo);
                 if (marca != null)
                 {
                     int tam = 34;
                     // The 34 px logo is centred in the 46 px circle, 6 px in from each side.
-                    g.DrawImage(marca, new Rectangle(cor.X + (cor.Width - tam) / 2, cor.Y + (cor.Height - tam) / 2, tam, tam));
+                    g.DrawImage(marca, new Rectangle(circulo.X + (circulo.Width - tam) / 2, circulo.Y + (circulo.Height - tam) / 2, tam, tam));
                 }
-                using (Pen p = new Pen(Visual.Dourado, 2f)) g.DrawEllipse(p, cor);
+                using (Pen p = new Pen(Visual.Dourado, 2f)) g.DrawEllipse(p, circulo);
                 using (Font fn = new Font("Segoe UI", 12.5f, FontStyle.Bold))
                     TextRenderer.DrawText(g, nome, fn, new Point(68, 10), Color.White);
                 using (Font fo = new Font("Segoe UI", 9f))
@@ -584,8 +582,8 @@ namespace AssistenteCalibracao
                     Color corTexto = m.Minha ? Color.FromArgb(11, 26, 61) : Visual.Texto;
                     TextRenderer.DrawText(g, m.Texto, fonte, new Rectangle(r.X + 14, r.Y + 9, r.Width - 28, textos[i].Height), corTexto, TextFormatFlags.WordBreak);
                     // On own messages, the time turns light once the message has been read.
-                    Color data = m.Minha ? (m.Lida ? Color.FromArgb(248, 250, 252) : Color.FromArgb(90, 74, 32)) : Visual.Apagado;
-                    TextRenderer.DrawText(g, Rodape(m), fontePequena, new Rectangle(r.X + 14, r.Y + 9 + textos[i].Height + 2, r.Width - 28, 16), data, TextFormatFlags.Right);
+                    Color corRodape = m.Minha ? (m.Lida ? Color.FromArgb(248, 250, 252) : Color.FromArgb(90, 74, 32)) : Visual.Apagado;
+                    TextRenderer.DrawText(g, Rodape(m), fontePequena, new Rectangle(r.X + 14, r.Y + 9 + textos[i].Height + 2, r.Width - 28, 16), corRodape, TextFormatFlags.Right);
                 }
             }
         }
